@@ -1,0 +1,10 @@
+namespace BellaRa
+{
+    public static class MathExtension
+    {
+        public static double Pow2(this double n)
+        {
+            return n * n;
+        }
+    }
+}

@@ -66,7 +66,7 @@ namespace BellaRa
                 if (point.Y > this.Points[i].Item2 && point.Y > this.Points[i + 1].Item2)
                     continue;
 
-                if (point.X > this.Points[i].Item1 && point.X > this.Points[i + 1].Item1)
+                if (point.X >= this.Points[i].Item1 && point.X >= this.Points[i + 1].Item1)
                     continue;
 
                 if (point.X < this.Points[i].Item1 && point.X < this.Points[i + 1].Item1)
@@ -412,8 +412,8 @@ namespace BellaRa
                         var p1 = TransformUnits(coords[lastUsedIdx + 1]);
                         var p2 = TransformUnits(intersection.Value);
                         p1.Substract(p2).Magnitude();
-                        var dist11 = LineUtils.GetDistanceToSegment(TransformUnits(coords[i + 1]), coords[lastUsedIdx], TransformUnits(intersection.Value));
-                        var dist12 = LineUtils.GetDistanceToSegment(TransformUnits(coords[i + 1]), coords[j + 1], TransformUnits(intersection.Value));
+                        var dist11 = LineUtils.GetDistanceToSegment(TransformUnits(coords[i + 1]), TransformUnits(coords[lastUsedIdx]), TransformUnits(intersection.Value));
+                        var dist12 = LineUtils.GetDistanceToSegment(TransformUnits(coords[i + 1]), TransformUnits(coords[j + 1]), TransformUnits(intersection.Value));
                         var dist1 = Min(dist11, dist12);
                         if (dist1 > maxError ||
                             LineUtils.AreSegmentsCrossed(coords[lastUsedIdx], intersection.Value, coords[i], coords[i+1]) ||
@@ -651,7 +651,7 @@ namespace BellaRa
                 sum += (Points[i].Item1 - Points[i - 1].Item1) * (Points[i].Item2 + Points[i - 1].Item2);
             }
 
-            return sum <= 0;
+            return sum > 0;
         }
     }
 }

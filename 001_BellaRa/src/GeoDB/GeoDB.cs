@@ -196,7 +196,7 @@ namespace GeoDB
                     }
                     else
                     {
-                        Console.WriteLine($"..> Boundary {d.Boundary?.Count() ?? 0}/{d.OuterEnvelope?.Count() ?? 0}/{d.OuterEnvelope?.Count() ?? 0}");
+                        Console.WriteLine($"..> Boundary {d.Boundary?.Count() ?? 0}/{d.OuterEnvelope?.Count() ?? 0}/{d.InnerEnvelope?.Count() ?? 0}");
                     }
                     Console.WriteLine();
                 }

@@ -133,7 +133,7 @@ namespace BellaRa
                         switch (pair.First())
                         {
                             case "File Name":
-                                ph.Filename = files.First().SplitPath().Path + @"\" + pair.Last();
+                                ph.Filename = files.First().SplitPath().Folder + @"\" + pair.Last();
                                 break;
                             case "GPS Latitude Ref":
                                 sign_lat = pair.Last().ToLower() == "s";
@@ -163,7 +163,7 @@ namespace BellaRa
                                 }
                             case "GPS Altitude":
                                 {
-                                    var alt = Convert.ToInt32(pair.Last(), CultureInfo.InvariantCulture);
+                                    var alt = (int)Math.Round(Convert.ToDouble(pair.Last(), CultureInfo.InvariantCulture));
                                     ph.Altitude = alt;
                                     break;
                                 }

@@ -856,7 +856,7 @@ namespace Fotkopis
 					int counter = 0;
 					foreach (var coord in coords)
 					{
-						res.Add((coord.Item1, coord.Item2, geodb.GetIptc(coord.Item1, coord.Item2, miscVM.SettingsAcceptedCityPerimeter, (miscVM.SettingsAppendDistrictName ? GeoDB.GeoDB.IptcOptions.AppendFullDistrictName : GeoDB.GeoDB.IptcOptions.NoAppendDistrictName) | (miscVM.SettingsAppendQuarterName ? GeoDB.GeoDB.IptcOptions.AppendFullQuarterName : GeoDB.GeoDB.IptcOptions.NoAppendQuarterName) | (miscVM.SettingsPreferTranslatedNames ? GeoDB.GeoDB.IptcOptions.PreferTranslatedNames : GeoDB.GeoDB.IptcOptions.PreferCzechNames) | (miscVM.SettingsThenPreferInternationalNames ? GeoDB.GeoDB.IptcOptions.PreferInternationalNames : GeoDB.GeoDB.IptcOptions.DontPreferInernationalNames))));
+						res.Add((coord.Item1, coord.Item2, geodb.GetIptc(coord.Item1, coord.Item2, miscVM.SettingsAcceptedCityPerimeter, (miscVM.SettingsAppendDistrictName ? GeoDB.GeoDB.IptcOptions.AppendDistrictToProvince : GeoDB.GeoDB.IptcOptions.None) | (miscVM.SettingsAppendQuarterName ? GeoDB.GeoDB.IptcOptions.IncludeQuarterToLocation : GeoDB.GeoDB.IptcOptions.None) | (miscVM.SettingsPreferTranslatedNames ? GeoDB.GeoDB.IptcOptions.PreferTranslatedNames : GeoDB.GeoDB.IptcOptions.None) | (miscVM.SettingsThenPreferInternationalNames ? GeoDB.GeoDB.IptcOptions.ThenPreferInternational : GeoDB.GeoDB.IptcOptions.None))));
 						counter++;
 						miscVM.ProgressValue = (100 * counter) / coords.Count();
 						if (miscVM.BeingCanceled)
@@ -1059,7 +1059,7 @@ namespace Fotkopis
 		{
 			wnd.Dispatcher.Invoke(() =>
 			{
-				var res = geodb.GetIptc(lat, lon, 15, (miscVM.SettingsAppendDistrictName ? GeoDB.GeoDB.IptcOptions.AppendFullDistrictName : GeoDB.GeoDB.IptcOptions.NoAppendDistrictName) | (miscVM.SettingsAppendQuarterName ? GeoDB.GeoDB.IptcOptions.AppendFullQuarterName : GeoDB.GeoDB.IptcOptions.NoAppendQuarterName) | (miscVM.SettingsPreferTranslatedNames ? GeoDB.GeoDB.IptcOptions.PreferTranslatedNames : GeoDB.GeoDB.IptcOptions.PreferCzechNames) | (miscVM.SettingsThenPreferInternationalNames ? GeoDB.GeoDB.IptcOptions.PreferInternationalNames : GeoDB.GeoDB.IptcOptions.DontPreferInernationalNames));
+				var res = geodb.GetIptc(lat, lon, 15, (miscVM.SettingsAppendDistrictName ? GeoDB.GeoDB.IptcOptions.AppendDistrictToProvince : GeoDB.GeoDB.IptcOptions.None) | (miscVM.SettingsAppendQuarterName ? GeoDB.GeoDB.IptcOptions.IncludeQuarterToLocation : GeoDB.GeoDB.IptcOptions.None) | (miscVM.SettingsPreferTranslatedNames ? GeoDB.GeoDB.IptcOptions.PreferTranslatedNames : GeoDB.GeoDB.IptcOptions.None) | (miscVM.SettingsThenPreferInternationalNames ? GeoDB.GeoDB.IptcOptions.ThenPreferInternational : GeoDB.GeoDB.IptcOptions.None));
 				DebugViewVM data = new DebugViewVM { Names = "IPTC: " + res.CountryCode + ", " + res.State + ", " + res.City, Features = "Loc: " + res.Location };
 				var names = new List<GeoDB.GeoDB.GeoResult>(geodb.GetRawData(lat, lon, true));
 				var datalist = new[] { data }.Concat(names.Select(x => new DebugViewVM(x)));

@@ -1,0 +1,25 @@
+using System;
+using System.Windows;
+using System.Windows.Interop;
+
+namespace Fotkopis
+{
+    public static class WindowExtension
+    {
+        // the WPF window as the owner of a Windows Forms dialog
+        public static System.Windows.Forms.IWin32Window GetIWin32Window(this Window window)
+        {
+            return new Win32Window(new WindowInteropHelper(window).Handle);
+        }
+
+        private class Win32Window : System.Windows.Forms.IWin32Window
+        {
+            public Win32Window(IntPtr handle)
+            {
+                Handle = handle;
+            }
+
+            public IntPtr Handle { get; }
+        }
+    }
+}

@@ -61,8 +61,17 @@ namespace Fluent
     {
     }
 
+    [ContentProperty(nameof(Groups))]
     public class RibbonTabItem : TabItem
     {
+        private readonly StackPanel groups = new StackPanel { Orientation = Orientation.Horizontal };
+
+        public RibbonTabItem()
+        {
+            Content = groups;
+        }
+
+        public UIElementCollection Groups => groups.Children;
     }
 
     public class RibbonGroupBox : HeaderedItemsControl

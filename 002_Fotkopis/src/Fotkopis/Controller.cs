@@ -530,7 +530,7 @@ namespace Fotkopis
 			var what = e.Parameter;
 			var list = (e.Source as System.Windows.Controls.ListView)?.SelectedItem as DebugViewVM;
 			IEnumerable<ValueTuple<double, double>> thepoints;
-			switch (what.ToString())
+			switch (what?.ToString())
 			{
 				case "clear":
 					wnd.chromeBrowser.ExecuteScriptAsync("ClearPolygons();PickPosition()");

@@ -1,9 +1,11 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using CefSharp;
@@ -20,6 +22,20 @@ namespace Fotkopis
         public string Path { get; set; }
         [DisplayName("Vybráno"), ReadOnly(true)]
         public int Count { get; internal set; }
+    }
+
+    // checks the radio button whose ConverterParameter is the bound enum value
+    public class EnumToBooleanConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return Equals(value, parameter);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return (bool)value ? parameter : Binding.DoNothing;
+        }
     }
 
     /// <summary>

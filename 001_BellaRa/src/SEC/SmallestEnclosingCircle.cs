@@ -10,16 +10,14 @@ namespace SEC
 {
     public static class SmallestEnclosingCircle
     {
-        private static readonly Random random = new Random();
-
         // Returns Circle.INVALID for no points.
         public static Circle MakeCircle(IList<Point> points)
         {
             var ps = new List<Point>(points);
+            var random = new Random();
             for (int i = ps.Count - 1; i > 0; i--)
             {
-                int j;
-                lock (random) { j = random.Next(i + 1); }
+                int j = random.Next(i + 1);
                 var t = ps[i]; ps[i] = ps[j]; ps[j] = t;
             }
 

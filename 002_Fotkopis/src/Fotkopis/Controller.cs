@@ -318,7 +318,7 @@ namespace Fotkopis
 			miscVM.GpxTimeShift = value;
 			if (wnd.IsInitialized && wnd.chromeBrowser.IsBrowserInitialized)
 			{
-				photoFolder.PairGPXData(miscVM.GpxTimeShift * 60, false);
+				photoFolder.PairGPXData(miscVM.GpxTimeShift * 60, miscVM.SettingsGpxAveraging);
 				UpdatePanes();
 				UpdateMap();
 			}
@@ -351,7 +351,7 @@ namespace Fotkopis
 				{
 					photoFolder.LoadGPX(item);
 				}
-				photoFolder.PairGPXData(miscVM.GpxTimeShift * 60, false);
+				photoFolder.PairGPXData(miscVM.GpxTimeShift * 60, miscVM.SettingsGpxAveraging);
 				UpdatePanes();
 				UpdateMap();
 			}
@@ -1224,7 +1224,7 @@ namespace Fotkopis
 					if (MessageBox.Show("Adresář obsahuje GPX soubory. Mají se automaticky načíst?", "Fotkopis", MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
 					{
 						photoFolder.LoadGPX();
-						photoFolder.PairGPXData(miscVM.GpxTimeShift * 60, false);
+						photoFolder.PairGPXData(miscVM.GpxTimeShift * 60, miscVM.SettingsGpxAveraging);
 					}
 				}
 			}

@@ -27,7 +27,7 @@ namespace Xceed.Wpf.Toolkit
             var content = new FrameworkElementFactory(typeof(ContentPresenter));
             content.SetBinding(IsEnabledProperty, new Binding(nameof(IsBusy)) { RelativeSource = self, Converter = new NotConverter() });
             var busy = new FrameworkElementFactory(typeof(ContentPresenter));
-            busy.SetValue(ContentPresenter.ContentSourceProperty, nameof(BusyContent));
+            busy.SetBinding(ContentPresenter.ContentProperty, new Binding(nameof(BusyContent)) { RelativeSource = self });
             busy.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
             busy.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
             busy.SetBinding(VisibilityProperty, new Binding(nameof(IsBusy)) { RelativeSource = self, Converter = new BooleanToVisibilityConverter() });

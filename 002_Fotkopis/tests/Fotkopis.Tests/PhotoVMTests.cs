@@ -50,7 +50,8 @@ namespace Fotkopis.Tests
                 Photos.Exif("-n -s3 -GPSLatitude -GPSLongitude -GPSAltitude -Country -City -Location", path).Replace("\r", ""));
             Assert.Equal(createBackups, File.Exists(path + "_original"));
             Assert.Equal(keepTimeStamps, File.GetLastWriteTime(path) == modified);
-            Assert.Equal((-33.5, 151.25, "Nové Město"), (Open(path).Lat, Open(path).Lon, Open(path).City));
+            var reopened = Open(path);
+            Assert.Equal((-33.5, 151.25, "Nové Město"), (reopened.Lat, reopened.Lon, reopened.City));
 
             File.Delete(path);
             photo.City = "Brno";

@@ -80,6 +80,13 @@ namespace BellaRa.Tests
             Assert.Null(db.GetIptc(49.2, 13.5, 0).City);
             Assert.Equal("Ves", db.GetIptc(49.2, 13.5, 10).City);
             Assert.Null(db.GetIptc(49.2, 13.5, 3).City);
+
+            // an area's distance counts in km like a node's
+            gdb.Node("Blízká Ves", "place\tvillage", 50.5, 13.55)
+               .Area("Dalekov", "place\ttown", TestGdb.Rect(50.56, 13.40, 50.60, 13.46))
+               .Area("Rohov", "place\ttown", TestGdb.Rect(50.12, 13.18, 50.20, 13.30));
+            Assert.Equal("Blízká Ves", db.GetIptc(50.5, 13.5, 15).City);
+            Assert.Null(db.GetIptc(50.0, 13.0, 15).City);
         }
 
         [Fact]

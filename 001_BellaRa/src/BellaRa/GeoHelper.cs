@@ -32,7 +32,7 @@ namespace BellaRa
 
         public static (int, int, int, int) GetBoundingBox(IEnumerable<(int, int)> coords)
         {
-            (int, int, int, int) result = (DegreeToInt32(90), DegreeToInt32(90), DegreeToInt32(-90), DegreeToInt32(-90));
+            (int, int, int, int) result = (DegreeToInt32(90), DegreeToInt32(180), DegreeToInt32(-90), DegreeToInt32(-180));
             foreach (var coord in coords)
             {
                 result.Item1 = coord.Item1 < result.Item1 ? coord.Item1 : result.Item1;

@@ -181,6 +181,7 @@ namespace BellaRa
                 }
 
             }
+            ResetProperties();
         }
 
         public void Inflate(double distance)
@@ -285,7 +286,7 @@ namespace BellaRa
 
             for (var i = 0; i < this.Points.Count-1; i++)
             {
-                min = Min(min, LineUtils.GetDistanceToSegment(point, this.Points[i], this.Points[i+1]));
+                min = Min(min, LineUtils.GetDistanceToSegment(TransformUnits(point), TransformUnits(this.Points[i]), TransformUnits(this.Points[i+1])));
             }
 
             return min;

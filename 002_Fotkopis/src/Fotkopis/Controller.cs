@@ -642,7 +642,7 @@ namespace Fotkopis
 
 		private void PasteDescription_Executed(object sender, ExecutedRoutedEventArgs e)
 		{
-			var po = new PasteOptionsVM { City = true, Country = true, CountryCode = true, Location = true };
+			var po = new PasteOptionsVM { City = true, Country = true, CountryCode = true, Location = true, State = true };
 			PasteSpecial(po);
 		}
 

@@ -84,6 +84,8 @@ namespace Fotkopis
         {
             foreach (var p in Items)
             {
+                p.GpxLat = p.GpxLon = null;
+                p.GpxTime = null;
                 if (!p.ExposureTime.HasValue)
                     continue;
 

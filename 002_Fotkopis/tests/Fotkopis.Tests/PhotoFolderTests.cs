@@ -69,6 +69,9 @@ namespace Fotkopis.Tests
             // the camera's clock an hour behind the track
             folder.PairGPXData(-60);
             Assert.Equal((51.0, 15.0, new DateTime(2020, 1, 2, 3, 0, 0)), (near.GpxLat, near.GpxLon, near.GpxTime));
+            // no point near any more: the earlier match goes
+            Assert.Null(after.GpxLat ?? after.GpxLon);
+            Assert.Null(after.GpxTime);
 
             folder.PairGPXData(0, true);
             Assert.Equal(50.04, near.GpxLat.Value, 6);

@@ -59,6 +59,10 @@ namespace BellaRa.Tests
             r = db.GetIptc(49.97, 14.4, 0, IptcOptions.AppendDistrictToProvince);
             Assert.Equal("Kraj, Okres", r.State);
             Assert.Equal("Restaurace, Muzeum", r.Location);
+
+            // an area whose admin level is empty counts as no level
+            gdb.Area("Bez úrovně", Admin, TestGdb.Rect(49.9, 14.3, 50.1, 14.7));
+            Assert.Equal(("Kraj", "Praha"), (db.GetIptc(49.97, 14.4, 0).State, db.GetIptc(49.97, 14.4, 0).City));
         }
 
         [Theory]

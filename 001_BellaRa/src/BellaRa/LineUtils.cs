@@ -123,7 +123,7 @@ namespace BellaRa
             (double x, double y) q1, (double x, double y) q2
              )
         {
-            if (AreLinesParallel(p1, p2, q1, q2)) return false;
+            if (!AreLinesParallel(p1, p2, q1, q2)) return false;
             // Each test holds when one of p1, p2, q1 lies between the other two, with the triangle
             // inequality becoming an equality.
             if (Math.Round(GetDistance(p1, p2) - GetDistance(p1, q1) - GetDistance(p2, q1), 10) == 0)

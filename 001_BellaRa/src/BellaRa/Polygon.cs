@@ -570,7 +570,7 @@ namespace BellaRa
             }
             if (offset >= points.Count)
             {
-                points = RotatePath(initial, maxCircumference.Item2);
+                firstResult = ExecuteUntwist(RotatePath(initial, maxCircumference.Item2));
             }
             return firstResult;
         }

@@ -59,13 +59,13 @@ namespace BellaRa
         public static (string Folder, string FileName, string Extension) SplitPath(this string str)
         {
             str = str.TrimEnd('\\', '/');
-            var val = str.LastIndexOf("\\");
+            var val = str.LastIndexOfAny(new[] { '\\', '/' });
             var extension = str.LastIndexOf(".");
             var folder = val >= 0 ? str.Substring(0, val) : "";
 
             var ext = extension > val ? str.Substring(extension + 1) : "";
 
-            var filename = str.Substring(folder.Length > 0 ? folder.Length + 1 : 0, str.Length - folder.Length - ext.Length - (folder.Length > 0 ? 1 : 0) - (ext.Length > 0 ? 1 : 0));
+            var filename = str.Substring(val >= 0 ? folder.Length + 1 : 0, str.Length - folder.Length - ext.Length - (val >= 0 ? 1 : 0) - (ext.Length > 0 ? 1 : 0));
 
             return (folder, filename, ext);
         }
@@ -88,7 +88,7 @@ namespace BellaRa
 
         public static bool IsInteger(this string str)
         {
-            return !str.Where(i => i < '0' || i > '9').Any();
+            return str.Any() && !str.Where(i => i < '0' || i > '9').Any();
         }
     }
 }

@@ -32,6 +32,7 @@ namespace GeoDB
             var t = new System.Data.SQLite.SQLiteCommand("SELECT FormatCompatibility FROM GeoDB",Conn).ExecuteScalar();
             if (t == null || Convert.ToInt16(t) > DbVersion)
             {
+                Close();
                 throw new Exception("Invalid or not supported GeoDB format");
             }
             
@@ -113,6 +114,8 @@ namespace GeoDB
 
         public LocationInfo GetLocationInfo(double lat, double lon, bool alwaysPreferLocalNames = false)
         {
+            preferTranslatedNames = !alwaysPreferLocalNames;
+            thenPreferInternationalNames = true;
             var data = GetRawData(lat, lon);
             return ConvertDataToLocation((lat, lon), data);
         }
@@ -125,8 +128,8 @@ namespace GeoDB
             string query = $"SELECT * FROM Features WHERE MinLat <= {lat32} AND MaxLat >={lat32} AND MinLon <={lon32} AND MaxLon >= {lon32}";
 
             List<GeoResult> res = new List<GeoResult>();
-            System.Data.SQLite.SQLiteDataReader r =  new System.Data.SQLite.SQLiteCommand(query, Conn).ExecuteReader();
-
+            using (var cmd = new System.Data.SQLite.SQLiteCommand(query, Conn))
+            using (System.Data.SQLite.SQLiteDataReader r = cmd.ExecuteReader())
             while (r.Read() && r.HasRows)
             {
                 GeoResult gr = new GeoResult();
@@ -154,8 +157,8 @@ namespace GeoDB
                 $" MinLat <= {lat32+latCorrection} AND MaxLat >={lat32 - latCorrection} AND MinLon <={lon32+ lonCorrection} AND MaxLon >= {lon32- lonCorrection}";
 
             List<GeoResult> res = new List<GeoResult>();
-            System.Data.SQLite.SQLiteDataReader r = new System.Data.SQLite.SQLiteCommand(query, Conn).ExecuteReader();
-
+            using (var cmd = new System.Data.SQLite.SQLiteCommand(query, Conn))
+            using (System.Data.SQLite.SQLiteDataReader r = cmd.ExecuteReader())
             while (r.Read() && r.HasRows)
             {
                 GeoResult gr = new GeoResult();
@@ -849,7 +852,8 @@ namespace GeoDB
             try
             {
                 this.adminLevels = new Dictionary<(string, int), AdminLevel>();
-                var r = new System.Data.SQLite.SQLiteCommand("SELECT * FROM AdminLevels", Conn).ExecuteReader();
+                using (var cmd = new System.Data.SQLite.SQLiteCommand("SELECT * FROM AdminLevels", Conn))
+                using (var r = cmd.ExecuteReader())
                 while (r.Read() && r.HasRows)
                 {
                     string cc = Convert.ToString(r["CountryCode"]);
@@ -916,6 +920,7 @@ namespace GeoDB
                 {
                     tr.Commit();
                     tr = Conn.BeginTransaction();
+                    UpdateCommand.Transaction = tr;
                 }
                 
             }

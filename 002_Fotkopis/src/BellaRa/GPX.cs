@@ -43,7 +43,7 @@ namespace BellaRa
 
             using (XmlReader xmlReader = XmlReader.Create(filename))
             {
-                xmlReader.ReadToFollowing("trkseg");
+                while (xmlReader.ReadToFollowing("trkseg"))
                 while (xmlReader.ReadToNextElementOf("trkseg"))
 
                 if (xmlReader.Name == "trkpt")
@@ -53,6 +53,7 @@ namespace BellaRa
                             Lat = Double.Parse(xmlReader["lat"], CultureInfo.InvariantCulture),
                             Lon = Double.Parse(xmlReader["lon"], CultureInfo.InvariantCulture)
                         };
+                        if (!xmlReader.IsEmptyElement)
                         while (xmlReader.ReadToNextElementOf("trkpt"))
                         {
                             switch (xmlReader.Name)

@@ -136,7 +136,7 @@ namespace BellaRa
                                 ph.Filename = files.First().SplitPath().Folder + @"\" + pair.Last();
                                 break;
                             case "GPS Latitude Ref":
-                                sign_lat = pair.Last().ToLower() == "s";
+                                sign_lat = pair.Last().ToLower() == "n";
                                 if (ph.Lat != null)
                                     ph.Lat = (sign_lat ? Math.Abs((double)ph.Lat) : -Math.Abs((double)ph.Lat));
                                 break;
@@ -387,7 +387,7 @@ namespace BellaRa
                 }
             }
 
-            return (!log.StartsWith("Warning: [Minor]"), log);
+            return (!log.Contains("Error:"), log);
         }
 
         private static void SaveTextField(string tagName, string tagValue, StringBuilder args)

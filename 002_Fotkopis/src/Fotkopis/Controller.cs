@@ -77,6 +77,7 @@ namespace Fotkopis
 				});
 			}
 			catch { }
+			finally { wc.Dispose(); }
 		}
 
 		private void MiscVM_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -167,8 +168,8 @@ namespace Fotkopis
 				{
 					var geodb = new GeoDB.GeoDB(file);
 					var name = geodb.GetDbName();
-					miscVM.GeoDbs.Add(name, file);
 					geodb.Close();
+					miscVM.GeoDbs.Add(name, file);
 					miscVM.GeoDbs = miscVM.GeoDbs.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value);
 				}
 				catch { }
@@ -360,7 +361,7 @@ namespace Fotkopis
 		internal bool CloseApp()
 		{
 			bool somechange = false;
-			foreach (PhotoVM item in wnd.lstPhotos.SelectedItems)
+			foreach (PhotoVM item in wnd.lstPhotos.Items)
 			{
 				if (item.IsModified)
 				{

@@ -76,6 +76,7 @@ namespace Fotkopis
             {
                 MessageBox.Show("Error The html file doesn't exists : " + path);
                 this.Close();
+                Environment.Exit(1);
             }
             chromeBrowser.Address = path;
             CefSharpSettings.LegacyJavascriptBindingEnabled = true;

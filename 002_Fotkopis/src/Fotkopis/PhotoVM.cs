@@ -92,7 +92,7 @@ namespace Fotkopis
         public (bool, string) Save(string exifToolPath, bool keepTimeStamps, bool createBackups)
         {
             var res = new MetadataIO(exifToolPath).Write(Filenames, current, read, keepTimeStamps, createBackups);
-            var error = res.Success && !res.Log.IsNullOrEmpty();
+            var error = !res.Success;
             if (!error)
             {
                 read = current.GetCopy();

@@ -90,6 +90,11 @@ namespace Fotkopis.Tests
             var copy = Path.Combine(photos.Dir, "copy.gpx");
             track.Save(copy);
             Assert.Equal(points.Select(x => (x.Lat, x.Lon)), new GPX(copy).Tracks.Single().Segments.Single().Select(x => (x.Lat, x.Lon)));
+
+            // every segment and track counts, and so does a point written as an empty element
+            File.WriteAllText(gpx, "<gpx><trk><trkseg><trkpt lat=\"1\" lon=\"2\"/><trkpt lat=\"3\" lon=\"4\"/></trkseg>" +
+                "<trkseg><trkpt lat=\"5\" lon=\"6\"><ele>7</ele></trkpt></trkseg></trk><trk><trkseg><trkpt lat=\"8\" lon=\"9\"/></trkseg></trk></gpx>");
+            Assert.Equal(new[] { 1.0, 3, 5, 8 }, new GPX(gpx).Tracks.Single().Segments.Single().Select(x => x.Lat));
         }
     }
 }

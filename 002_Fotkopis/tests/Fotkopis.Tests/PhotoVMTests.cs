@@ -59,6 +59,16 @@ namespace Fotkopis.Tests
             Assert.True(error);
             Assert.Contains("Error", log);
             Assert.True(photo.IsModified);
+
+            // a minor warning is no error, and hides none on a later file
+            photo.Filenames = new List<string> { photos.Add("IMG_2.jpg"), path };
+            photo.City = "Hradec Králové, Slezské Předměstí – Jih";
+            Assert.True(photo.Save(Photos.ExifTool, keepTimeStamps, createBackups).Item1);
+            photo.Filenames.Remove(path);
+            (error, log) = photo.Save(Photos.ExifTool, keepTimeStamps, createBackups);
+            Assert.False(error);
+            Assert.StartsWith("Warning: [Minor]", log);
+            Assert.False(photo.IsModified);
         }
 
         [Fact]

@@ -410,9 +410,6 @@ namespace BellaRa
 
                     for (var i = lastUsedIdx+1; i < j; i++)
                     {
-                        var p1 = TransformUnits(coords[lastUsedIdx + 1]);
-                        var p2 = TransformUnits(intersection.Value);
-                        p1.Substract(p2).Magnitude();
                         var dist11 = LineUtils.GetDistanceToSegment(TransformUnits(coords[i + 1]), TransformUnits(coords[lastUsedIdx]), TransformUnits(intersection.Value));
                         var dist12 = LineUtils.GetDistanceToSegment(TransformUnits(coords[i + 1]), TransformUnits(coords[j + 1]), TransformUnits(intersection.Value));
                         var dist1 = Min(dist11, dist12);

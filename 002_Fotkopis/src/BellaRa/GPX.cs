@@ -4,7 +4,6 @@ using System.Text;
 using System.Xml;
 using System.Linq;
 using System.Collections.Generic;
-using System.Linq;
 using System.Globalization;
 
 namespace BellaRa

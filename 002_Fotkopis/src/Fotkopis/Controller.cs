@@ -235,7 +235,7 @@ namespace Fotkopis
 			wnd.CommandBindings.Add(new CommandBinding(Commands.GetDescriptions, GetDescriptionsCommand_Executed, HasPosition_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.GetElevations, GetElevationsCommand_Executed, HasPosition_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.OpenViewer, OpenViewerCommand_Executed, OneSelected_CanExecute));
-			wnd.CommandBindings.Add(new CommandBinding(ApplicationCommands.Copy, CopyCommand_Executed, new CanExecuteRoutedEventHandler(OneSelected_CanExecute)));
+			wnd.CommandBindings.Add(new CommandBinding(ApplicationCommands.Copy, CopyCommand_Executed, OneSelected_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(ApplicationCommands.Paste, PasteCommand_Executed, PasteCommand_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.PasteSpecial, PasteSpecial_Executed, PasteCommand_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.PasteAltitude, PasteAltitiudeCommand_Executed, PasteCommand_CanExecute));
@@ -877,7 +877,7 @@ namespace Fotkopis
 			});
 			UpdateSelected(ph =>
 			{
-				var geodata = res.Where(x => (Math.Round(System.Convert.ToDouble(x.Lat, System.Globalization.CultureInfo.InvariantCulture), 8) == Math.Round(ph.Lat ?? 0, 8)) && (Math.Round(ph.Lon ?? 0, 8) == Math.Round(System.Convert.ToDouble(x.Lon, System.Globalization.CultureInfo.InvariantCulture), 8))).Select(x => x.D).FirstOrDefault();
+				var geodata = res.Where(x => (Math.Round(x.Lat, 8) == Math.Round(ph.Lat ?? 0, 8)) && (Math.Round(ph.Lon ?? 0, 8) == Math.Round(x.Lon, 8))).Select(x => x.D).FirstOrDefault();
 				if (geodata != null)
 				{
 					if (geodata.Country.IsNullOrEmpty() && geodata.CountryCode.IsNullOrEmpty() && geodata.State.IsNullOrEmpty() && geodata.City.IsNullOrEmpty() && geodata.Location.IsNullOrEmpty())
@@ -956,7 +956,7 @@ namespace Fotkopis
 			wnd.busyIndicator.IsBusy = false;
 			UpdateSelected(ph =>
 			{
-				var curEle = eleData.Where(x => (Math.Round(Convert.ToDouble(x.latitude, System.Globalization.CultureInfo.InvariantCulture), 8) == Math.Round(ph.Lat ?? 0, 8)) && (Math.Round(ph.Lon ?? 0, 8) == Math.Round(Convert.ToDouble(x.longitude, System.Globalization.CultureInfo.InvariantCulture), 8))).FirstOrDefault();
+				var curEle = eleData.Where(x => (Math.Round(x.latitude, 8) == Math.Round(ph.Lat ?? 0, 8)) && (Math.Round(ph.Lon ?? 0, 8) == Math.Round(x.longitude, 8))).FirstOrDefault();
 				//check for untrustworthy data
 				if (curEle != null)
 				{

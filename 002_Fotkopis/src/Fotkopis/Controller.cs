@@ -113,7 +113,7 @@ namespace Fotkopis
 			}
 		}
 
-		internal async void OnSpashScreenClosed()
+		internal async void OnSplashScreenClosed()
 		{
 			wnd.busyIndicator.DataContext = miscVM;
 			miscVM.CanCancel = false;
@@ -238,14 +238,14 @@ namespace Fotkopis
 			wnd.CommandBindings.Add(new CommandBinding(ApplicationCommands.Copy, CopyCommand_Executed, OneSelected_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(ApplicationCommands.Paste, PasteCommand_Executed, PasteCommand_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.PasteSpecial, PasteSpecial_Executed, PasteCommand_CanExecute));
-			wnd.CommandBindings.Add(new CommandBinding(Commands.PasteAltitude, PasteAltitiudeCommand_Executed, PasteCommand_CanExecute));
+			wnd.CommandBindings.Add(new CommandBinding(Commands.PasteAltitude, PasteAltitudeCommand_Executed, PasteCommand_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.PasteCoords, PasteCoordsCommand_Executed, PasteCommand_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.PasteDescription, PasteDescription_Executed, PasteCommand_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.SelectSpecial, SelectSpecial_Executed, General_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(ApplicationCommands.Save, SaveCommand_Executed, Changed_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(ApplicationCommands.Undo, UndoCommand_Executed, Changed_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.Delete, DeleteCommand_Executed, SomeSelected_CanExecute));
-			wnd.CommandBindings.Add(new CommandBinding(Commands.UseGpxPosition, UseGpxPositon_Executed, UseGpxPositon_CanExecute));
+			wnd.CommandBindings.Add(new CommandBinding(Commands.UseGpxPosition, UseGpxPosition_Executed, UseGpxPosition_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.OpenGpx, OpenGpx_Executed, General_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.ClearGpx, ClearGpx_Executed, GpxExists_CanExecute));
 			wnd.CommandBindings.Add(new CommandBinding(Commands.ShiftTime, ShiftTime_Executed, SomeSelected_CanExecute));
@@ -442,7 +442,7 @@ namespace Fotkopis
 			}
 		}
 
-		private void UseGpxPositon_CanExecute(object sender, CanExecuteRoutedEventArgs e)
+		private void UseGpxPosition_CanExecute(object sender, CanExecuteRoutedEventArgs e)
 		{
 			foreach (PhotoVM item in wnd.lstPhotos.SelectedItems)
 			{
@@ -455,7 +455,7 @@ namespace Fotkopis
 			e.CanExecute = false;
 		}
 
-		private void UseGpxPositon_Executed(object sender, ExecutedRoutedEventArgs e)
+		private void UseGpxPosition_Executed(object sender, ExecutedRoutedEventArgs e)
 		{
 			foreach (PhotoVM item in wnd.lstPhotos.SelectedItems)
 			{
@@ -629,7 +629,7 @@ namespace Fotkopis
 			}
 		}
 
-		private void PasteAltitiudeCommand_Executed(object sender, ExecutedRoutedEventArgs e)
+		private void PasteAltitudeCommand_Executed(object sender, ExecutedRoutedEventArgs e)
 		{
 			var po = new PasteOptionsVM { Altitude = true };
 			PasteSpecial(po);

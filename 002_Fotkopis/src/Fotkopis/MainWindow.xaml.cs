@@ -122,7 +122,7 @@ namespace Fotkopis
             if ((bool)e.NewValue == true)
                 return;
 
-            controller.OnSpashScreenClosed();
+            controller.OnSplashScreenClosed();
         }
     }
 }

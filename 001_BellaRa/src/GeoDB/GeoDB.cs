@@ -277,36 +277,36 @@ namespace GeoDB
             {
                 if (ainb && !bina)
                 {
-                    // we need to find out if the B inner envelope is not in the A's outer envelope -> they are overlapping
-                    GeoPolygon Binner = new GeoPolygon(a.InnerEnvelope);
-                    GeoPolygon AOuter = new GeoPolygon(b.OuterEnvelope);
-                    if (Binner.IsOverlapping(AOuter))
+                    // we need to find out if the A inner envelope is not in the B's outer envelope -> they are overlapping
+                    GeoPolygon AInner = new GeoPolygon(a.InnerEnvelope);
+                    GeoPolygon BOuter = new GeoPolygon(b.OuterEnvelope);
+                    if (AInner.IsOverlapping(BOuter))
                     {
                         return AreaRelation.Overlapped;
                     }
                     // we need to find out if the B inner envelope is in the A's outer envelope -> A is in B
-                    GeoPolygon Aouter = new GeoPolygon(a.OuterEnvelope);
+                    GeoPolygon AOuter = new GeoPolygon(a.OuterEnvelope);
                     GeoPolygon BInner = new GeoPolygon(b.InnerEnvelope);
-                    if (!Aouter.IsOverlapping(BInner))
+                    if (!AOuter.IsOverlapping(BInner))
                     {
                         return AreaRelation.FirstInSecond;
                     }
 
                 }
                 
-                else if (!ainb && bina) // if a is in B
+                else if (!ainb && bina) // if b is in A
                 {
-                    // we need to find out if the A inner envelope is not in the B's outer envelope -> they are overlapping
-                    GeoPolygon Binner = new GeoPolygon(b.InnerEnvelope);
-                    GeoPolygon BOuter = new GeoPolygon(a.OuterEnvelope);
-                    if (Binner.IsOverlapping(BOuter))
+                    // we need to find out if the B inner envelope is not in the A's outer envelope -> they are overlapping
+                    GeoPolygon BInner = new GeoPolygon(b.InnerEnvelope);
+                    GeoPolygon AOuter = new GeoPolygon(a.OuterEnvelope);
+                    if (BInner.IsOverlapping(AOuter))
                     {
                         return AreaRelation.Overlapped;
                     }
-                    // we need to find out if the A inner envelope is in the B's outer envelope -> A is in B
-                    GeoPolygon Bouter = new GeoPolygon(b.OuterEnvelope);
+                    // we need to find out if the A inner envelope is in the B's outer envelope -> B is in A
+                    GeoPolygon BOuter = new GeoPolygon(b.OuterEnvelope);
                     GeoPolygon AInner = new GeoPolygon(a.InnerEnvelope);
-                    if (!Bouter.IsOverlapping(AInner))
+                    if (!BOuter.IsOverlapping(AInner))
                     {
                         return AreaRelation.SecondInFirst;
                     }
@@ -528,12 +528,12 @@ namespace GeoDB
                 int lonDiff = maxLon - minLon;
                 int latDiff = maxLat - minLat;
 
-                double maxLonInMeters = GeoHelper.Int32ToDegree(lonDiff) * GeoHelper.LongitudalDegreeLength(GeoHelper.Int32ToDegree(lat32));
-                double maxLatInMetres = GeoHelper.Int32ToDegree(latDiff) * GeoHelper.LatitudalDegreeLength();
+                double maxLonInKm = GeoHelper.Int32ToDegree(lonDiff) * GeoHelper.LongitudalDegreeLength(GeoHelper.Int32ToDegree(lat32));
+                double maxLatInKm = GeoHelper.Int32ToDegree(latDiff) * GeoHelper.LatitudalDegreeLength();
 
                 res.Distance = GeoHelper.Distance32((lat32, lon32), (center.Item1, center.Item2));
 
-                if (res.Distance > Math.Max(maxLonInMeters / 2, maxLatInMetres / 2))
+                if (res.Distance > Math.Max(maxLonInKm / 2, maxLatInKm / 2))
                 {
                     return false;
                 }
@@ -775,7 +775,7 @@ namespace GeoDB
             public IEnumerable<(double, double)> Boundary { get; set; }
             public IEnumerable<(double, double)> InnerEnvelope { get; set; }
             public IEnumerable<(double, double)> OuterEnvelope { get; set; }
-            public double Distance { get; set; } // in metres
+            public double Distance { get; set; } // in km
         }
 
         public class IptcLocation
